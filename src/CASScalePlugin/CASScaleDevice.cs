@@ -179,6 +179,7 @@ namespace Resto.Front.Api.CASScalePlugin
 
          if (result.Length < 22)
          {
+            Dispose();
             throw new ExternalOperationFailedException(CASScaleLocalResources.ResourceManager.GetString("FailedGetWeightFromDeviceText", CultureInfo.CurrentCulture));
          }
 
