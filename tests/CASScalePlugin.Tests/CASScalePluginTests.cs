@@ -57,7 +57,7 @@ namespace CASScalePlugin.Tests
          Assert.Equal(
             new[] { "DeviceConnectionChoiceSetting", "ListBaudRateSetting", "ListComPortSetting", "ListScaleNumSetting", "ReadPortTimeOutSetting" },
             settings.Settings.Select(setting => setting.Name).OrderBy(name => name));
-         Assert.All(settings.Settings, setting => Assert.Equal(CASScaleLocalResources.ResourceManager.GetString(setting.Name + "Text"), setting.Label));
+         Assert.All(settings.Settings, setting => Assert.Equal(Scale.Text(setting.Name + "Text"), setting.Label));
          Assert.Equal(1, scaleSettings.GetPortSetting());
          Assert.Equal(9600, scaleSettings.GetBaudRateSetting());
          Assert.Equal(1, scaleSettings.GetScaleNumSetting());
@@ -117,7 +117,7 @@ namespace CASScalePlugin.Tests
          };
       }
 
-      protected static string Text(string name)
+      public static string Text(string name)
       {
          return CASScaleLocalResources.ResourceManager.GetString(name);
       }
