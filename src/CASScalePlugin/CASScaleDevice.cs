@@ -135,6 +135,7 @@ namespace Resto.Front.Api.CASScalePlugin
          int numOfSerialPortOnScale = this.casScaleSettings.GetScaleNumSetting();
          this.ScaleStatus = ScaleState.Unknown;
          this.Data = string.Empty;
+         this.Weight = null;
 
          const int attemptsCount = 3;
          for (int attempt = 0; attempt < attemptsCount; attempt++)  // попробовать несколько раз
@@ -343,7 +344,7 @@ namespace Resto.Front.Api.CASScalePlugin
       private void SetScaleWeight(string weightStr)
       {
          /// проверяем является ли weightStr числом
-         string declStr = Regex.Match(weightStr, @"\d+(\.\d+)?").Value;
+         string declStr = Regex.Match(weightStr, @"-? *\d+(\.\d+)?").Value.Replace(" ", string.Empty);
          try
          {
             this.Weight = Convert.ToDecimal(declStr, CultureInfo.InvariantCulture);

@@ -1,6 +1,6 @@
 // Stand-in for the CAS PDS15/NT-200 scale on RS232: a pseudo-terminal linked as COM<n> in the working
 // directory. Each request byte equal to its scale number gets a 22-character frame with the state and
-// weight that are set; a byte for another scale number gets no answer.
+// weight that are set, the sign first (`-  0.123`); a byte for another scale number gets no answer.
 namespace CasScale
 {
    using System;
@@ -62,7 +62,7 @@ namespace CasScale
                continue;
             }
 
-            string frame = FormattableString.Invariant($"{this.State},GS,01,{this.Weight,8:0.000} kg\r\n");
+            string frame = FormattableString.Invariant($"{this.State},GS,01,{(this.Weight < 0 ? '-' : ' ')}{Math.Abs(this.Weight),7:0.000} kg\r\n");
             byte[] answer = Encoding.ASCII.GetBytes(this.ShortAnswer ? frame.Substring(0, 11) : frame);
             write(this.master, answer, answer.Length);
          }

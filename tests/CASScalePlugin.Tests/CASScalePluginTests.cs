@@ -161,13 +161,19 @@ namespace CASScalePlugin.Tests
       [Fact]
       public void MeasureWeight_ReturnsTheWeightThatTheScaleSent()
       {
+         IScale device = this.Factory.Create(Guid.NewGuid(), Settings(21, 3));
+
          using (CasScale scale = new CasScale(21, 3) { Weight = 1.234M })
          {
-            IScale device = this.Factory.Create(Guid.NewGuid(), Settings(21, 3));
-
             Assert.Equal(1.234M, device.MeasureWeight().Weight);
-            scale.Weight = 12.5M;
-            Assert.Equal(12.5M, device.MeasureWeight().Weight);
+            scale.Weight = -0.123M;
+            Assert.Equal(-0.123M, device.MeasureWeight().Weight);
+         }
+
+         // A scale with another number does not answer: no weight, not the last one.
+         using (new CasScale(21, 9))
+         {
+            Assert.Null(device.MeasureWeight().Weight);
          }
       }
    }
