@@ -132,7 +132,7 @@ namespace Resto.Front.Api.CASScalePlugin
 
       public void GetScaleData()
       {
-         int numOfSerialPortOnScale = this.casScaleSettings.GetScaleNumSetting();
+         int scaleNumber = this.casScaleSettings.GetScaleNumSetting();
          this.ScaleStatus = ScaleState.Unknown;
          this.Data = string.Empty;
          this.Weight = null;
@@ -140,7 +140,7 @@ namespace Resto.Front.Api.CASScalePlugin
          const int attemptsCount = 3;
          for (int attempt = 0; attempt < attemptsCount; attempt++)  // попробовать несколько раз
          {
-            byte[] result = this.Exchange(new[] { Convert.ToByte(numOfSerialPortOnScale) }, 1);
+            byte[] result = this.Exchange(new[] { Convert.ToByte(scaleNumber) }, 1);
 
             if (result.Length != 0)
             {
@@ -277,10 +277,10 @@ namespace Resto.Front.Api.CASScalePlugin
          }
 
          Stop();
-         CASScaleSettings newWesternScaleSettings = new CASScaleSettings(newSettings);
+         CASScaleSettings newCasScaleSettings = new CASScaleSettings(newSettings);
 
          this.settings = newSettings;
-         this.casScaleSettings = newWesternScaleSettings;
+         this.casScaleSettings = newCasScaleSettings;
 
          Start();
          PluginContext.Log.InfoFormat("CAS Scale: {0} ({1}) was set up", DeviceName, this.deviceId);
@@ -344,10 +344,10 @@ namespace Resto.Front.Api.CASScalePlugin
       private void SetScaleWeight(string weightStr)
       {
          /// проверяем является ли weightStr числом
-         string declStr = Regex.Match(weightStr, @"-? *\d+(\.\d+)?").Value.Replace(" ", string.Empty);
+         string decimalStr = Regex.Match(weightStr, @"-? *\d+(\.\d+)?").Value.Replace(" ", string.Empty);
          try
          {
-            this.Weight = Convert.ToDecimal(declStr, CultureInfo.InvariantCulture);
+            this.Weight = Convert.ToDecimal(decimalStr, CultureInfo.InvariantCulture);
          }
          catch
          {

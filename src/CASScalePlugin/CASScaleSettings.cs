@@ -104,12 +104,12 @@ namespace Resto.Front.Api.CASScalePlugin
 
       internal int GetBaudRateSetting()
       {
-         string bauRate = this.ListBaudRateSetting?.Values
+         string baudRate = this.ListBaudRateSetting?.Values
                              ?.FirstOrDefault(cp => cp.IsDefault)?.Label
                          ?? "9600";
          int baudRateInt;
 
-         if (!int.TryParse(bauRate, out baudRateInt))
+         if (!int.TryParse(baudRate, out baudRateInt))
          {
             baudRateInt = 9600;
          }

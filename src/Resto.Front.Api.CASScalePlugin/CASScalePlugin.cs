@@ -22,7 +22,7 @@ namespace Resto.Front.Api.CASScalePlugin
          try
          {
             this.subscriptions.Add(PluginContext.Operations.RegisterScaleFactory(factory));
-            this.subscriptions.Add(PluginContext.Notifications.CurrentCultureChanged.Subscribe(xc => this.ReinitializeCultureSubscribe(xc.Item1, xc.Item2)));
+            this.subscriptions.Add(PluginContext.Notifications.CurrentCultureChanged.Subscribe(cultures => this.ReinitializeCultureSubscribe(cultures.Item1, cultures.Item2)));
          }
          catch (LicenseRestrictionException ex)
          {
@@ -64,9 +64,9 @@ namespace Resto.Front.Api.CASScalePlugin
       {
          if (culture == null && uiCulture == null)
          {
-            var ht = PluginContext.Operations.GetHostTerminalSettings();
-            culture = ht.Culture;
-            uiCulture = ht.UICulture;
+            var hostTerminalSettings = PluginContext.Operations.GetHostTerminalSettings();
+            culture = hostTerminalSettings.Culture;
+            uiCulture = hostTerminalSettings.UICulture;
          }
 
          CultureInfo.CurrentCulture = culture;
