@@ -333,7 +333,7 @@ namespace Resto.Front.Api.CASScalePlugin
       {
          if (this.deviceState != Resto.Front.Api.Data.Device.State.Connected)
          {
-            throw new DeviceNotStartedException(CASScaleLocalResources.ResourceManager.GetString("DeviceNotStartedText", CultureInfo.CurrentCulture), new object[0] { });
+            throw new DeviceNotStartedException(CASScaleLocalResources.ResourceManager.GetString("DeviceNotStartedText", CultureInfo.CurrentCulture));
          }
       }
 
